@@ -5,9 +5,10 @@ using System.Text;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Collections;
-using org.bouncycastle.pkcs;
-using org.bouncycastle.crypto;
-using org.bouncycastle.x509;
+using System.util;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.X509;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using iTextSharp.text.xml.xmp;
@@ -21,7 +22,7 @@ namespace belriLia
     [Guid("D1ED6C3F-E41F-450F-AFA3-45C35438B362")]
     [ClassInterface(ClassInterfaceType.AutoDual)]
     [ComVisible(true)]
-    public class clAPDF
+    public class clAPDF : inAPDF
     {
         public clAPDF()
         {
@@ -79,11 +80,13 @@ namespace belriLia
                 metaData.Producer = Sistema;
 
                 PdfReader reader = new PdfReader(ArqPDForig);
+                // O PdfStamper nao fecha o arquivo de saida, entao ele e fechado apos stamp.Close().
+                FileStream fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
                 // '\0' keeps the source PDF version, and append=true adds the signature as an
                 // incremental update so the original bytes and any earlier signatures stay intact.
-                PdfStamper stamp = PdfStamper.CreateSignature(reader, new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write), '\0', null, true);
+                PdfStamper stamp = PdfStamper.CreateSignature(reader, fsDest, '\0', null, true);
                 // Metadata must be set before Close, because Close writes and signs the output.
-                stamp.MoreInfo = (Hashtable)metaData.getMetaData();
+                stamp.MoreInfo = metaData.getMetaData();
                 stamp.XmpMetadata = metaData.getStreamedMetaData();
                 PdfSignatureAppearance sap = stamp.SignatureAppearance;
 
@@ -91,7 +94,7 @@ namespace belriLia
                 // below is drawn.
                 sap.Acro6Layers = true;
                 // Embeds a PKCS#7 signature built from the PFX key and its chain.
-                sap.SetCrypto(cert.Akp, cert.Chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                sap.SetCrypto(cert.Akp, cert.Chain, null, PdfSignatureAppearance.WincerSigned);
                 if (msImg != null)
                 {
                     // An empty Layer2Text hides the default signer description, so only the image
@@ -104,6 +107,7 @@ namespace belriLia
                 // page 1.
                 sap.SetVisibleSignature(new iTextSharp.text.Rectangle(1, 1, size.Right, 20), 1, null); // linha inferior
                 stamp.Close();
+                fsDest.Close();
 
                 ms.Close();         
                 ms.Dispose();
@@ -170,13 +174,14 @@ namespace belriLia
                 metaData.Producer = Sistema;
 
                 PdfReader reader = new PdfReader(ArqPDForig);
-                PdfStamper stamp = PdfStamper.CreateSignature(reader, new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write), '\0', null, true);
-                stamp.MoreInfo = (Hashtable)metaData.getMetaData();
+                FileStream fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
+                PdfStamper stamp = PdfStamper.CreateSignature(reader, fsDest, '\0', null, true);
+                stamp.MoreInfo = metaData.getMetaData();
                 stamp.XmpMetadata = metaData.getStreamedMetaData();
                 PdfSignatureAppearance sap = stamp.SignatureAppearance;
 
                 sap.Acro6Layers = true;
-                sap.SetCrypto(cert.Akp, cert.Chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                sap.SetCrypto(cert.Akp, cert.Chain, null, PdfSignatureAppearance.WincerSigned);
                 if (bmp != null)
                 {
                     sap.Layer2Text = "";
@@ -188,6 +193,7 @@ namespace belriLia
                 sap.SetVisibleSignature(new iTextSharp.text.Rectangle(size.Right - 20, size.Bottom, size.Right, size.Top), 1, null); // linha lateral direita
 
                 stamp.Close();
+                fsDest.Close();
 
                 ms.Close();
                 ms.Dispose();
@@ -218,14 +224,16 @@ namespace belriLia
                 metaData.Producer = Sistema;
 
                 PdfReader reader = new PdfReader(ArqPDForig);
-                PdfStamper stamp = PdfStamper.CreateSignature(reader, new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write), '\0', null, true);
-                stamp.MoreInfo = (Hashtable)metaData.getMetaData();
+                FileStream fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
+                PdfStamper stamp = PdfStamper.CreateSignature(reader, fsDest, '\0', null, true);
+                stamp.MoreInfo = metaData.getMetaData();
                 stamp.XmpMetadata = metaData.getStreamedMetaData();
                 PdfSignatureAppearance sap = stamp.SignatureAppearance;
 
                 sap.Acro6Layers = true;
-                sap.SetCrypto(cert.Akp, cert.Chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+                sap.SetCrypto(cert.Akp, cert.Chain, null, PdfSignatureAppearance.WincerSigned);
                 stamp.Close();
+                fsDest.Close();
 
                 return "OK";
             }
@@ -243,9 +251,9 @@ namespace belriLia
             /// Keys match the standard PDF Info entries, and the same table feeds both MoreInfo and
             /// XMP.
             /// </summary>
-            private Hashtable info = new Hashtable();
+            private NullValueDictionary<string, string> info = new NullValueDictionary<string, string>();
 
-            public Hashtable Info
+            public NullValueDictionary<string, string> Info
             {
                 get { return info; }
                 set { info = value; }
@@ -289,7 +297,7 @@ namespace belriLia
                 set { info.Add("Creator", value); }
             }
 
-            public System.Collections.Hashtable getMetaData()
+            public NullValueDictionary<string, string> getMetaData()
             {
                 // Returns the live table, not a copy.
                 return info;
@@ -363,22 +371,23 @@ namespace belriLia
                 String al = null;
                 // A null password throws here, and the one-argument constructor uses the empty
                 // default.
-                PKCS12Store p12 = new PKCS12Store(new System.IO.FileStream(Path, System.IO.FileMode.Open, System.IO.FileAccess.Read), password.ToCharArray());
-                System.Collections.IEnumerator aliasesIn = p12.aliases();
+                Pkcs12Store p12 = new Pkcs12StoreBuilder().Build();
+                p12.Load(new System.IO.FileStream(Path, System.IO.FileMode.Open, System.IO.FileAccess.Read), password.ToCharArray());
+                System.Collections.IEnumerator aliasesIn = p12.Aliases.GetEnumerator();
                 while (aliasesIn.MoveNext())
                 {
                     // Stops at the first alias with a key entry. If none has one, al stays at the
                     // last alias read.
                     al = (string)aliasesIn.Current;//use first alias with public and private keys
-                    if (p12.isKeyEntry(al)) //Returns true if the alias refers to a an entry containing a key
+                    if (p12.IsKeyEntry(al)) //Returns true if the alias refers to a an entry containing a key
                         break;
                 }
-                akp = p12.getKey(al).getKey();
-                X509CertificateEntry[] pc = p12.getCertificateChain(al);
+                akp = p12.GetKey(al).Key;
+                X509CertificateEntry[] pc = p12.GetCertificateChain(al);
                 // The chain keeps the order the store returns for that alias.
                 chain = new X509Certificate[pc.Length];
                 for (int i = 0; i < pc.Length; i++)
-                    chain[i] = pc[i].getCertificate();
+                    chain[i] = pc[i].Certificate;
             }
 
         }

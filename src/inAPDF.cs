@@ -10,7 +10,7 @@ namespace belriLia
     [Guid("FC604E08-3000-471D-8CCA-A500AF0840A0")]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     [ComVisible(true)]
-    interface inAPDF
+    public interface inAPDF
     {
         string Versao();
         string Assinar(string ArqPDForig, string ArqPDFdest, string ArqPFX, string SenhaPFX, string Sistema, string ImgBase64);
