@@ -54,6 +54,7 @@ namespace belriLia
         public string Assinar(string ArqPDForig, string ArqPDFdest, string ArqPFX, string SenhaPFX, string Sistema, string ImgBase64)
         {
             Cert cert = null;
+            FileStream fsDest = null;
             try
             {
                 cert = new Cert(ArqPFX, SenhaPFX);
@@ -63,7 +64,9 @@ namespace belriLia
                 MemoryStream msImg = new MemoryStream(bImg);
                 // Copying into a new Bitmap frees it from the source stream, which GDI+ otherwise
                 // needs open for the image's lifetime, so msImg can be closed here.
-                Bitmap b = new Bitmap((Bitmap)System.Drawing.Image.FromStream(msImg));
+                System.Drawing.Image img = System.Drawing.Image.FromStream(msImg);
+                Bitmap b = new Bitmap(img);
+                img.Dispose();
                 msImg.Close();         
                 msImg.Dispose();
 
@@ -71,7 +74,12 @@ namespace belriLia
                 // Re-encoding as JPEG means iTextSharp always receives JPEG bytes, whatever the
                 // input format was.
                 b.Save(ms, ImageFormat.Jpeg);
-                b = new Bitmap((Bitmap)System.Drawing.Image.FromStream(ms));
+                b.Dispose();
+                // Save leaves ms at its end, so it is rewound before the JPEG is read back.
+                ms.Position = 0;
+                img = System.Drawing.Image.FromStream(ms);
+                b = new Bitmap(img);
+                img.Dispose();
 
                 MetaData metaData = new MetaData();
                 metaData.Author = "Empresa Exemplo S/A";
@@ -81,7 +89,7 @@ namespace belriLia
 
                 PdfReader reader = new PdfReader(ArqPDForig);
                 // O PdfStamper nao fecha o arquivo de saida, entao ele e fechado apos stamp.Close().
-                FileStream fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
+                fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
                 // '\0' keeps the source PDF version, and append=true adds the signature as an
                 // incremental update so the original bytes and any earlier signatures stay intact.
                 PdfStamper stamp = PdfStamper.CreateSignature(reader, fsDest, '\0', null, true);
@@ -117,6 +125,7 @@ namespace belriLia
             }
             catch (Exception ex)
             {
+                if (fsDest != null) fsDest.Close();
                 // Any failure gets this prefix plus the exception message, including a bad PDF, a
                 // bad image or a bad path; success is only the exact text "OK".
                 return "ERRO: Certificado Invalido. [" + ex.Message.ToString() + "]";
@@ -129,6 +138,7 @@ namespace belriLia
         public string AssinarL(string ArqPDForig, string ArqPDFdest, string ArqPFX, string SenhaPFX, string Sistema, string Nomes)
         {
             Cert cert = null;
+            FileStream fsDest = null;
             try
             {
                 cert = new Cert(ArqPFX, SenhaPFX);
@@ -143,6 +153,7 @@ namespace belriLia
                 {
                     SolidBrush Bkg = new SolidBrush(System.Drawing.Color.FromArgb(255, 255, 255));
                     g.FillRectangle(Bkg, 0, 0, bmp.Width, bmp.Height);
+                    Bkg.Dispose();
                     g.TranslateTransform(bmp.Width / 2, bmp.Height / 2);
                     // After moving the origin to the centre, a 270-degree rotation makes the text
                     // run bottom to top along the long side.
@@ -163,6 +174,7 @@ namespace belriLia
                         g.DrawString(str.Substring(154, str.Length - 154), font, System.Drawing.Brushes.Black, -350, 0);
                     }
                 }
+                font.Dispose();
 
                 MemoryStream ms = new MemoryStream();
                 bmp.Save(ms, ImageFormat.Jpeg);
@@ -174,7 +186,7 @@ namespace belriLia
                 metaData.Producer = Sistema;
 
                 PdfReader reader = new PdfReader(ArqPDForig);
-                FileStream fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
+                fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
                 PdfStamper stamp = PdfStamper.CreateSignature(reader, fsDest, '\0', null, true);
                 stamp.MoreInfo = metaData.getMetaData();
                 stamp.XmpMetadata = metaData.getStreamedMetaData();
@@ -203,6 +215,7 @@ namespace belriLia
             }
             catch (Exception ex)
             {
+                if (fsDest != null) fsDest.Close();
                 return "ERRO: Certificado Invalido. [" + ex.Message.ToString() + "]";
             }
         }
@@ -213,6 +226,7 @@ namespace belriLia
         public string Assina(string ArqPDForig, string ArqPDFdest, string ArqPFX, string SenhaPFX, string Sistema)
         {
             Cert cert = null;
+            FileStream fsDest = null;
             try
             {
                 cert = new Cert(ArqPFX, SenhaPFX);
@@ -224,7 +238,7 @@ namespace belriLia
                 metaData.Producer = Sistema;
 
                 PdfReader reader = new PdfReader(ArqPDForig);
-                FileStream fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
+                fsDest = new FileStream(ArqPDFdest, FileMode.Create, FileAccess.Write);
                 PdfStamper stamp = PdfStamper.CreateSignature(reader, fsDest, '\0', null, true);
                 stamp.MoreInfo = metaData.getMetaData();
                 stamp.XmpMetadata = metaData.getStreamedMetaData();
@@ -239,6 +253,7 @@ namespace belriLia
             }
             catch (Exception ex)
             {
+                if (fsDest != null) fsDest.Close();
                 return "ERRO: Certificado Invalido. [" + ex.Message.ToString() + "]";
             }
         }
