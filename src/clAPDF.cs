@@ -276,7 +276,7 @@ namespace belriLia
 
             public string Author
             {
-                get { return (string)info["Author"]; }
+                get { return info["Author"]; }
                 // Add throws if Author is already set, so each property can be set only once per
                 // instance.
                 set { info.Add("Author", value); }
@@ -284,31 +284,31 @@ namespace belriLia
 
             public string Title
             {
-                get { return (string)info["Title"]; }
+                get { return info["Title"]; }
                 set { info.Add("Title", value); }
             }
 
             public string Subject
             {
-                get { return (string)info["Subject"]; }
+                get { return info["Subject"]; }
                 set { info.Add("Subject", value); }
             }
 
             public string Keywords
             {
-                get { return (string)info["Keywords"]; }
+                get { return info["Keywords"]; }
                 set { info.Add("Keywords", value); }
             }
 
             public string Producer
             {
-                get { return (string)info["Producer"]; }
+                get { return info["Producer"]; }
                 set { info.Add("Producer", value); }
             }
 
             public string Creator
             {
-                get { return (string)info["Creator"]; }
+                get { return info["Creator"]; }
                 set { info.Add("Creator", value); }
             }
 
